@@ -27,7 +27,7 @@ public sealed class StandInServerFixture : IAsyncLifetime
     {
         Server = StandInServer.StandInServer.Build([
             "--urls", "http://127.0.0.1:0",
-            "--BrowserLogin:ExpirySeconds=1", "--BrowserLogin:PollIntervalMs=50",
+            "--BrowserLogin:ExpirySeconds=3", "--BrowserLogin:PollIntervalMs=50",
             "--Accounts:tester:Password=tester-password", "--Accounts:tester:DisplayName=Анна Смирнова", "--Accounts:tester:Level=Full"]);
         await Server.StartAsync();
         BaseAddress = new Uri(Server.Urls.Single() + "/");
