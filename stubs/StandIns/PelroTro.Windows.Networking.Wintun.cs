@@ -1,0 +1,4 @@
+// Stand-in for the Wintun driver's runtime probe.
+namespace PelroTro.Windows.Networking.Wintun;
+
+public interface IWintunRuntimeProbe;
