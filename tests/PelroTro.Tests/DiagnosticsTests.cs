@@ -5,19 +5,125 @@ using System.Linq;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using PelroTro.Diagnostics.Events;
 using PelroTro.Diagnostics.Logging;
 using PelroTro.Diagnostics.Runtime;
+using PelroTro.GatewayApp.ViewModels;
+using PelroTro.Transport.Rdp;
+using PelroTro.Transport.Sessions;
+using PelroTro.Transport.Sftp;
+using PelroTro.Transport.Updates;
 using PelroTro.Windows.Diagnostics;
 using Xunit;
 
 namespace PelroTro.Tests;
+
+/// <summary>Keeps every entry's structured values, as a log store would.</summary>
+internal sealed class RecordingLogger : ILogger
+{
+    public List<IReadOnlyDictionary<string, object?>> Entries { get; } = [];
+
+    public IEnumerable<string> TraceEvents => Entries.Select(entry => (string)entry["TraceEvent"]!);
+
+    public object? Data(string traceEvent, string property)
+    {
+        var data = Entries.Last(entry => (string)entry["TraceEvent"]! == traceEvent)["TraceData"]!;
+        return data.GetType().GetProperty(property)!.GetValue(data);
+    }
+
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+    public bool IsEnabled(LogLevel logLevel) => true;
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+        Entries.Add(((IEnumerable<KeyValuePair<string, object?>>)state!).ToDictionary(pair => pair.Key, pair => pair.Value));
+}
 
 public sealed class DiagnosticsTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("pelrotro-tests-").FullName;
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    private static void Apply(RecordingLogger logger, bool userCommand, bool workerAvailable, Action apply, Action<Exception> showFailure, Action notify) =>
+        GatewayPermissionCommandDiagnostics.Apply(logger, "rdp", true, userCommand, workerAvailable, () => false, apply, showFailure, notify);
+
+    [Fact]
+    public void UserPermissionCommandIsTracedUnderOneAction()
+    {
+        var logger = new RecordingLogger();
+        var (applied, notified) = (false, 0);
+
+        Apply(logger, userCommand: true, workerAvailable: true, () => applied = true, exception => throw exception, () => notified++);
+
+        Assert.True(applied);
+        Assert.Equal(1, notified);
+        Assert.Equal(
+            ["command.intent", "command.accepted", "stage.started", "stage.succeeded", "command.result", "ui.state-observed", "operation.ended"],
+            logger.TraceEvents);
+        Assert.NotNull(Assert.Single(logger.Entries.Select(entry => entry["ActionId"]).Distinct()));
+        Assert.Equal("handler-returned", logger.Data("command.result", "outcome"));
+    }
+
+    [Fact]
+    public void UnavailableWorkerIsRejectedWithoutApplyingButStillNotifies()
+    {
+        var logger = new RecordingLogger();
+        var (applied, notified) = (false, 0);
+
+        Apply(logger, userCommand: true, workerAvailable: false, () => applied = true, exception => throw exception, () => notified++);
+
+        Assert.False(applied);
+        Assert.Equal(1, notified);
+        Assert.Equal(["command.intent", "command.rejected", "ui.state-observed", "operation.ended"], logger.TraceEvents);
+        Assert.Equal("worker-unavailable", logger.Data("command.rejected", "reason"));
+    }
+
+    [Fact]
+    public void FailedApplyIsShownAndItsResultNamesTheFirstFailure()
+    {
+        var logger = new RecordingLogger();
+        var failure = new InvalidOperationException("worker refused");
+        Exception? shown = null;
+
+        Apply(logger, userCommand: true, workerAvailable: true, () => throw failure, exception => shown = exception, () => { });
+
+        Assert.Same(failure, shown);
+        var failedEventId = logger.Entries.Single(entry => (string)entry["TraceEvent"]! == "operation.failed")["TraceEventId"];
+        Assert.Equal(failedEventId, logger.Data("command.result", "firstFailureEventId"));
+    }
+
+    [Fact]
+    public void ProgramCommandAppliesWithoutTracing()
+    {
+        var logger = new RecordingLogger();
+        var (applied, notified) = (false, 0);
+
+        Apply(logger, userCommand: false, workerAvailable: true, () => applied = true, exception => throw exception, () => notified++);
+
+        Assert.True(applied);
+        Assert.Equal(1, notified);
+        Assert.Empty(logger.Entries);
+    }
+
+    [Fact]
+    public void MainViewModelSetsPermissionsOnItsWorkersAndRejectsAMissingScreenWorker()
+    {
+        var rdp = new GatewayRdpWorker();
+        var sink = new DiagnosticEventSink(new LocalDiagnosticQueue(new RuntimePathBuilder(), Microsoft.Extensions.Options.Options.Create(new RuntimePathsOptions { RootDirectory = _root })), new DiagnosticAppRun(), "gateway");
+        var viewModel = new GatewayMainViewModel(
+            NullLogger<GatewayMainViewModel>.Instance, new IncomingEngineerActivityStore(), new UpdateStatusStore(), sink, rdp, new GatewaySftpWorker());
+        var changed = new List<string?>();
+        viewModel.PropertyChanged += (_, args) => changed.Add(args.PropertyName);
+
+        viewModel.RdpAllowed = true;
+        viewModel.ScreenAllowed = true;
+
+        Assert.True(rdp.Allowed);
+        Assert.False(viewModel.ScreenAllowed);
+        Assert.Contains(nameof(GatewayMainViewModel.ScreenAllowed), changed);
+    }
 
     [Fact]
     public void FileLoggerKeepsItsLevelRollsOverAndTrimsOldFiles()

@@ -39,9 +39,11 @@ public partial class EngineerNameBadge : UserControl {
     /// empty or any other level is shown as unconfirmed.
     /// </summary>
     private void UpdateDescription() {
-        var levelDescription = Level is "Free" or "Plus" or "Full" or "Test"
+        var confirmed = Level is "Free" or "Plus" or "Full" or "Test";
+        var levelDescription = confirmed
             ? $"Уровень доступа: {Level}"
             : "Уровень доступа не подтверждён";
+        UnconfirmedLevelMarker.Visibility = confirmed ? Visibility.Collapsed : Visibility.Visible;
         // When the name is blank, the tooltip shows only the level line and has no leading
         // newline.
         SetValue(DescriptionPropertyKey, string.IsNullOrWhiteSpace(EngineerName) ? levelDescription : $"{EngineerName}\n{levelDescription}");
