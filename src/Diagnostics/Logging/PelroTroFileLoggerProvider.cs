@@ -75,7 +75,7 @@ public sealed class PelroTroFileLoggerProvider : ILoggerProvider
             var cutoff = DateTime.UtcNow.AddDays(-_retentionDays);
             foreach (var old in files.Where(file => file.LastWriteTimeUtc < cutoff && file.FullName != current).ToList())
             {
-                old.Delete();
+                TryDelete(old);
                 files.Remove(old);
             }
             var total = files.Sum(file => file.Length);
@@ -83,9 +83,17 @@ public sealed class PelroTroFileLoggerProvider : ILoggerProvider
             {
                 if (total <= _maxTotalSizeBytes) break;
                 total -= oldest.Length;
-                oldest.Delete();
+                TryDelete(oldest);
             }
         }
+    }
+
+    // Maintenance runs on a timer thread, where an exception would end the program; a file that
+    // another program holds open simply stays until the next run.
+    private static void TryDelete(FileInfo file)
+    {
+        try { file.Delete(); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
     }
 
     private void Write(LogLevel level, string category, string message, Exception? exception)
