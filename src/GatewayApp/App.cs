@@ -12,6 +12,7 @@ using PelroTro.Transport.Cloud;
 using PelroTro.Transport.Commands;
 using PelroTro.Privileged;
 using PelroTro.Transport.Configuration;
+using PelroTro.Transport.ControlPlane;
 using PelroTro.Transport.Diagnostics;
 using PelroTro.Transport.Overlay;
 using PelroTro.Windows.Privileged;
@@ -208,7 +209,7 @@ public partial class App : Application
             });
             services.AddSingleton<IConnectionInfoFormatter, GatewayConnectionInfoFormatter>();
             services.AddSingleton<IClipboardService, WpfClipboardService>();
-            services.AddSingleton<PelroTro.Transport.ControlPlane.IControlPlaneClient, PelroTro.Transport.ControlPlane.HttpControlPlaneClient>();
+            services.AddSingleton<IControlPlaneClient, HttpControlPlaneClient>();
             services.AddSingleton<ICommandAgentClient, HttpCommandAgentClient>();
             services.AddSingleton<IIncomingEngineerActivityStore, IncomingEngineerActivityStore>();
             services.AddSingleton<DiagnosticAppRun>();
@@ -329,10 +330,10 @@ public partial class App : Application
     {
         // A screen-view launch is refused before any privileged preparation, and the app exits
         // with -1.
-        if (PelroTro.Transport.Screen.LocalScreenStartup.IsRequested(e.Args))
+        if (LocalScreenStartup.IsRequested(e.Args))
         {
             MessageBox.Show("Просмотр экрана недоступен в этой версии PelroTro.", "PelroTro", MessageBoxButton.OK, MessageBoxImage.Information);
-            this.Shutdown(-1);
+            Shutdown(-1);
             return;
         }
 
@@ -385,12 +386,12 @@ public partial class App : Application
                 {
                     guard!.SignalPrimaryInstance();
                 }
-                this.Shutdown(0);
+                Shutdown(0);
                 return;
             }
             // Crash handlers go in before the host is built, so failures during host startup are
             // also written to crash reports.
-            this.InstallCrashHandlers();
+            InstallCrashHandlers();
             // The migration error is captured before the host exists and logged only after
             // startup, once a logger can be resolved.
             var migrationError = InstallerMigrationCompletion.Capture(PrivilegedRole.Gateway);
@@ -418,7 +419,7 @@ public partial class App : Application
             // down.
             _gatewayViewModel = (GatewayMainViewModel)mainWindow.DataContext;
             StartupFailureReporter.ObserveMainWindow(mainWindow, PrivilegedRole.Gateway);
-            this.MainWindow = mainWindow;
+            MainWindow = mainWindow;
             // The activation listener starts only after MainWindow is assigned. A signal from a
             // second instance can then always find a window to restore.
             _singleInstance.StartActivationListener(RequestMainWindowActivation);
@@ -490,8 +491,7 @@ public partial class App : Application
                 _host!.Services.GetRequiredService<IPrivilegedClient>());
             if (!result.Completed)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(
-                    _host.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<App>>(),
+                _host.Services.GetRequiredService<ILogger<App>>().LogWarning(
                     "Migration cleanup retained pending files: {Error}",
                     result.Error);
             }
@@ -500,7 +500,7 @@ public partial class App : Application
         {
             // The host may already be disposed or null during shutdown, so the logger is resolved
             // optionally.
-            _host?.Services.GetService<Microsoft.Extensions.Logging.ILogger<App>>()?.LogWarning(
+            _host?.Services.GetService<ILogger<App>>()?.LogWarning(
                 exception, "Migration cleanup did not finish; old files retained.");
         }
     }

@@ -76,9 +76,9 @@ public partial class AboutVersions : UserControl
             "PelroTro.PrivilegedService.exe");
         if (!expected.Equals(path, StringComparison.OrdinalIgnoreCase)) return "не удалось определить";
 
-        string? v = FileVersionInfo.GetVersionInfo(expected).FileVersion;
-        return System.Version.TryParse(v, out var parsed) && parsed.Revision >= 0
-            ? v!
+        string? fileVersion = FileVersionInfo.GetVersionInfo(expected).FileVersion;
+        return Version.TryParse(fileVersion, out var parsed) && parsed.Revision >= 0
+            ? fileVersion!
             : "не удалось определить";
     }
 }
